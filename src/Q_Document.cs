@@ -1,0 +1,6 @@
+namespace DocumentGeneration
+{
+    class Q_Document
+    {
+    }
+}

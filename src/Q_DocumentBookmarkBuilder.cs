@@ -1,0 +1,9 @@
+namespace DocumentGeneration
+{
+    /// <summary>
+    /// Holds no members; nothing in this file is called.
+    /// </summary>
+    class Q_DocumentBookmarkBuilder
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using DevExpress.XtraRichEdit.API.Native;
+
+namespace DocumentGeneration
+{
+    class Q_DocumentLocalizer
+    {
+
+    }
+    
+}

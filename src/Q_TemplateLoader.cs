@@ -1,0 +1,9 @@
+namespace DocumentGeneration
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class Q_TemplateLoader
+    {
+    }
+}
