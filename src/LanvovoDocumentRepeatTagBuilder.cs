@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Net.Mime;
-using DevExpress.Office.History;
 using DevExpress.XtraRichEdit.API.Native;
 
 namespace DocumentGeneration

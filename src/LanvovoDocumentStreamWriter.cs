@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using DevExpress.XtraPrinting;
-using DevExpress.XtraPrinting.Native;
 
 namespace DocumentGeneration
 {

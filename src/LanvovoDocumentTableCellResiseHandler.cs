@@ -1,6 +1,5 @@
 using DevExpress.XtraRichEdit;
 using DevExpress.XtraRichEdit.API.Native;
-using DevExpress.XtraRichEdit.Layout;
 using System.Drawing;
 
 namespace DocumentGeneration
