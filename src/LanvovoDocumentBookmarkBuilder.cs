@@ -38,15 +38,17 @@ namespace DocumentGeneration
             {
                 return vRC;
             }
-            for (int i = 0; i < FContentHandler.Bookmarks.Count && vRC == LanvovoAlverelReturnCode.nbrcOK; i++)
+            // A copy, since the nested calls of a labelled bookmark clear and refill the list.
+            Bookmark[] vBookmarks = FContentHandler.Bookmarks.ToArray();
+            for (int i = 0; i < vBookmarks.Length && vRC == LanvovoAlverelReturnCode.nbrcOK; i++)
             {
-                if (FContentHandler.IsLabelledBookmark(ASubDocument, FContentHandler.Bookmarks[i]))
+                if (FContentHandler.IsLabelledBookmark(ASubDocument, vBookmarks[i]))
                 {
-                    vRC = HandleLabelledBookmark(ASubDocument, ARange, AParentBlockIDs, AParentPath, FContentHandler.Bookmarks[i]);
+                    vRC = HandleLabelledBookmark(ASubDocument, ARange, AParentBlockIDs, AParentPath, vBookmarks[i]);
                 }
                 else
                 {
-                    vRC = HandleNonLabelledBookmark(ASubDocument, FContentHandler.Bookmarks[i], AParentBlockIDs, AParentPath);
+                    vRC = HandleNonLabelledBookmark(ASubDocument, vBookmarks[i], AParentBlockIDs, AParentPath);
                 }
             }
             return vRC;

@@ -277,7 +277,6 @@ namespace DocumentGeneration
                                 // Insert a new row after the existing row and copy properties
                                 TableRow newRow = table.Rows.InsertAfter(existingRowIndex);
                                 CloneRowAndSync(ADocument, rowToRepeat, newRow);
-                                templateRange = newRow.Range;
 
                                 // We need to clone the contents of every cell in the row we are looking to repeat.
                                 for (int cellIndex = 0; cellIndex < rowToRepeat.Cells.Count; cellIndex++)
@@ -285,6 +284,7 @@ namespace DocumentGeneration
                                     templateRange = FContentHander.CopyContent(ADocument, (newRow.Cells[cellIndex]).ContentRange.Start, rowToRepeat.Cells[cellIndex].ContentRange, "");
                                     ADocument.ReplaceAll(ATemplateTag, "", SearchOptions.None, templateRange);
                                 }
+                                templateRange = newRow.Range;
                                 previousRow = newRow;
                             }
 
