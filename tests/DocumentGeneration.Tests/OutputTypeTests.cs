@@ -1,0 +1,90 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using DevExpress.XtraRichEdit;
+using DevExpress.XtraRichEdit.API.Native;
+using DocumentFormat.OpenXml.Packaging;
+using Xunit;
+
+namespace DocumentGeneration.Tests
+{
+    /// <summary>
+    /// One test per output type: each writer's file is opened by its own reader.
+    /// </summary>
+    public class OutputTypeTests
+    {
+        private const string __TEMPLATE = TemplateRun.RtfStart + @"{\header Head <Name>\par}\qc Name: <Name>\par\pard\trowd\cellx2000\cellx4000\pard\intbl a\cell <Name>\cell\row\pard end\par}";
+        private const string __TEXT = "Name: Ann\r\na\tAnn\r\nend";
+
+        private static byte[] Write(LanvovoDocumentTemplateOutputType AType)
+        {
+            return TemplateRun.Build(__TEMPLATE, TemplateRun.Map(new object[] { "Name", 2, 1, "Ann" }), AType).FOutputStream.ToArray();
+        }
+
+        private static string Run(string AProgram, string AArguments)
+        {
+            ProcessStartInfo vStart = new ProcessStartInfo(AProgram, AArguments) { RedirectStandardOutput = true, UseShellExecute = false };
+            using (Process vProcess = Process.Start(vStart))
+            {
+                string vOutput = vProcess.StandardOutput.ReadToEnd();
+                vProcess.WaitForExit();
+                return vOutput;
+            }
+        }
+
+        [Theory]
+        [InlineData(LanvovoDocumentTemplateOutputType.dtotRitchText)]
+        [InlineData(LanvovoDocumentTemplateOutputType.dtotMicrosoftWord)]
+        public void RichTextAndWordAreReadBackByTheEngine(LanvovoDocumentTemplateOutputType AType)
+        {
+            RichEditDocumentServer vServer = new RichEditDocumentServer();
+            vServer.Document.LoadDocument(new MemoryStream(Write(AType)));
+            MemoryStream vText = new MemoryStream();
+            vServer.SaveDocument(vText, DevExpress.XtraRichEdit.DocumentFormat.PlainText);
+
+            Assert.Equal(__TEXT, System.Text.Encoding.Default.GetString(vText.ToArray()));
+            SubDocument vHeader = vServer.Document.Sections.Single().BeginUpdateHeader(HeaderFooterType.Odd);
+            Assert.Equal("Head Ann\n", vHeader.GetText(vHeader.Range));
+            Assert.Equal(ParagraphAlignment.Center, vServer.Document.BeginUpdateParagraphs(vServer.Document.CreateRange(0, 1)).Alignment);
+        }
+
+        [Fact]
+        public void PlainTextHasParagraphsAndRowsOnLinesAndCellsTabbed()
+        {
+            Assert.Equal(__TEXT, System.Text.Encoding.Default.GetString(Write(LanvovoDocumentTemplateOutputType.dtotPlainText)));
+        }
+
+        [Fact]
+        public void WordXIsADocxWithBodyTableAndHeader()
+        {
+            using (WordprocessingDocument vDocx = WordprocessingDocument.Open(new MemoryStream(Write(LanvovoDocumentTemplateOutputType.dtotMicrosoftWordX)), false))
+            {
+                var vBody = vDocx.MainDocumentPart.Document.Body;
+                Assert.Equal(new[] { "Name: Ann", "end" }, vBody.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText).ToArray());
+                Assert.Equal(new[] { "a", "Ann" }, vBody.Descendants<DocumentFormat.OpenXml.Wordprocessing.TableCell>().Select(c => c.InnerText).ToArray());
+                Assert.Equal("Head Ann", vDocx.MainDocumentPart.HeaderParts.Single().Header.InnerText);
+            }
+        }
+
+        [Fact]
+        public void PdfIsReadByPdftotextWithItsAuthorProducerAndCreator()
+        {
+            string vFile = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(vFile, Write(LanvovoDocumentTemplateOutputType.dtotPDF));
+                string vText = Run("pdftotext", "\"" + vFile + "\" -");
+                Assert.Equal(new[] { "Name: Ann", "a Ann", "end" }, vText.Split('\n').Select(l => Regex.Replace(l.Trim(), @"\s+", " ")).Where(l => l != "").ToArray());
+                string vInfo = Run("pdfinfo", "\"" + vFile + "\"");
+                Assert.Matches("Author: +ZendeDor", vInfo);
+                Assert.Matches("Creator: +Sysavik®", vInfo);
+                Assert.Matches("Producer: +Sysavik®", vInfo);
+            }
+            finally
+            {
+                File.Delete(vFile);
+            }
+        }
+    }
+}
