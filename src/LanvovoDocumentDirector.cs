@@ -34,13 +34,13 @@ namespace DocumentGeneration
                 if (string.IsNullOrWhiteSpace(AConnectionString))
                 {
                     FDocumentLog.LogMessage(LanvovoLogMessageType.Error, "Invalid connection string provided.");
-                    return LanvovoAlverelReturnCode.nbrcError;
+                    return returnCode = LanvovoAlverelReturnCode.nbrcError;
                 }
 
                 if (ARequestId <= 0)
                 {
                     FDocumentLog.LogMessage(LanvovoLogMessageType.Error, "Invalid request ID provided. Request ID: " + ARequestId.ToString());
-                    return LanvovoAlverelReturnCode.nbrcError;
+                    return returnCode = LanvovoAlverelReturnCode.nbrcError;
                 }
 
                 LanvovoTemplateDataReader lTemplateReader = new LanvovoTemplateDataReader(ARequestId, AConnectionString, FDocumentLog);

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -20,17 +19,6 @@ namespace DocumentGeneration.Tests
         private static byte[] Write(LanvovoDocumentTemplateOutputType AType)
         {
             return TemplateRun.Build(__TEMPLATE, TemplateRun.Map(new object[] { "Name", 2, 1, "Ann" }), AType).FOutputStream.ToArray();
-        }
-
-        private static string Run(string AProgram, string AArguments)
-        {
-            ProcessStartInfo vStart = new ProcessStartInfo(AProgram, AArguments) { RedirectStandardOutput = true, UseShellExecute = false };
-            using (Process vProcess = Process.Start(vStart))
-            {
-                string vOutput = vProcess.StandardOutput.ReadToEnd();
-                vProcess.WaitForExit();
-                return vOutput;
-            }
         }
 
         [Theory]
@@ -74,9 +62,9 @@ namespace DocumentGeneration.Tests
             try
             {
                 File.WriteAllBytes(vFile, Write(LanvovoDocumentTemplateOutputType.dtotPDF));
-                string vText = Run("pdftotext", "\"" + vFile + "\" -");
+                string vText = TemplateRun.Run("pdftotext", "\"" + vFile + "\" -");
                 Assert.Equal(new[] { "Name: Ann", "a Ann", "end" }, vText.Split('\n').Select(l => Regex.Replace(l.Trim(), @"\s+", " ")).Where(l => l != "").ToArray());
-                string vInfo = Run("pdfinfo", "\"" + vFile + "\"");
+                string vInfo = TemplateRun.Run("pdfinfo", "\"" + vFile + "\"");
                 Assert.Matches("Author: +ZendeDor", vInfo);
                 Assert.Matches("Creator: +Sysavik®", vInfo);
                 Assert.Matches("Producer: +Sysavik®", vInfo);

@@ -1,4 +1,4 @@
-// Stand-in for SQL Server: starts stubs/SqlServer (TDS over a SQLite file) for the tests.
+// Test helper: runs the SQL Server stand-in (stubs/SqlServer, TDS over a SQLite file) for the tests.
 using System;
 using System.Data;
 using System.Data.Common;
@@ -105,6 +105,10 @@ namespace DocumentGeneration.Tests
                             object[] lRow = new object[lReader.FieldCount];
                             lReader.GetValues(lRow);
                             lTable.Rows.Add(lRow);
+                        }
+                        // Runs any further statements of ASql.
+                        while (lReader.NextResult())
+                        {
                         }
                     }
                 }

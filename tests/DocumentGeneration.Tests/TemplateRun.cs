@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 using System.Text;
 using Xunit;
 
@@ -90,6 +91,17 @@ namespace DocumentGeneration.Tests
             Array.Reverse(vPng, 16, 4);
             Array.Reverse(vPng, 20, 4);
             return vPng;
+        }
+
+        public static string Run(string AProgram, string AArguments)
+        {
+            ProcessStartInfo vStart = new ProcessStartInfo(AProgram, AArguments) { RedirectStandardOutput = true, UseShellExecute = false };
+            using (Process vProcess = Process.Start(vStart))
+            {
+                string vOutput = vProcess.StandardOutput.ReadToEnd();
+                vProcess.WaitForExit();
+                return vOutput;
+            }
         }
     }
 }
