@@ -34,12 +34,16 @@ namespace DocumentGeneration.Tests
         /// </summary>
         public string ConnectionString { get; private set; }
 
-        public SqlServerStandIn()
+        public SqlServerStandIn() : this(0)
+        {
+        }
+
+        internal SqlServerStandIn(int APort)
         {
             DbFile = Path.Combine(Path.GetTempPath(), "sqlserver-standin-" + Guid.NewGuid().ToString("N") + ".db");
             string lExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
 
-            ProcessStartInfo lStartInfo = new ProcessStartInfo("mono", "\"" + lExe + "\" 0 \"" + DbFile + "\"");
+            ProcessStartInfo lStartInfo = new ProcessStartInfo("mono", "\"" + lExe + "\" " + APort + " \"" + DbFile + "\"");
             lStartInfo.UseShellExecute = false;
             lStartInfo.RedirectStandardOutput = true;
             lStartInfo.RedirectStandardError = true;
@@ -54,7 +58,7 @@ namespace DocumentGeneration.Tests
             };
             FProcess.BeginErrorReadLine();
 
-            // Port 0 lets the server pick a free port; the ready line names it.
+            // Port 0 lets the server pick a free port; the ready line names the port.
             Task<string> lReadyLine = FProcess.StandardOutput.ReadLineAsync();
             const string lPrefix = "listening on 127.0.0.1:";
             if (!lReadyLine.Wait(__READY_TIMEOUT_MS) || lReadyLine.Result == null || !lReadyLine.Result.StartsWith(lPrefix))
