@@ -348,16 +348,6 @@ namespace DevExpress.XtraRichEdit.API.Native
             FSection = ASection;
         }
 
-        public int Count
-        {
-            get { return 1; }
-        }
-
-        public Section this[int AIndex]
-        {
-            get { return FSection; }
-        }
-
         public IEnumerator<Section> GetEnumerator()
         {
             return new List<Section> { FSection }.GetEnumerator();

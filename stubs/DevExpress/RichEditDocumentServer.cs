@@ -9,7 +9,6 @@ namespace DevExpress.XtraRichEdit
 {
     public enum DocumentFormat
     {
-        Undefined = 0,
         PlainText = 1,
         Rtf = 2,
         Doc = 3,

@@ -109,11 +109,6 @@ namespace DevExpress.XtraRichEdit.API.Native
             return CreateRange(AStart.ToInt(), ALength);
         }
 
-        public DocumentPosition CreatePosition(int APos)
-        {
-            return CreateAnchor(APos, true);
-        }
-
         internal int IndexOfItem(DocumentItem AItem)
         {
             return FItems.IndexOf(AItem);
@@ -538,11 +533,6 @@ namespace DevExpress.XtraRichEdit.API.Native
         {
             return FPos;
         }
-
-        public override string ToString()
-        {
-            return FPos.ToString();
-        }
     }
 
     public class DocumentRange
@@ -578,11 +568,6 @@ namespace DevExpress.XtraRichEdit.API.Native
         {
             get { return End.FPos - Start.FPos; }
         }
-
-        public override string ToString()
-        {
-            return Start + ".." + End;
-        }
     }
 
     [Flags]
@@ -590,15 +575,12 @@ namespace DevExpress.XtraRichEdit.API.Native
     {
         None = 0,
         CaseSensitive = 1,
-        WholeWord = 2,
     }
 
     public enum InsertOptions
     {
         KeepSourceFormatting = 0,
-        MatchDestinationFormatting = 1,
-        KeepTextOnly = 2,
-        None = 3,
+        None = 1,
     }
 
     public enum ParagraphAlignment
