@@ -116,18 +116,19 @@ namespace DocumentGeneration.Tests
             using (ServiceRun vService = new ServiceRun(vServer.Port))
             {
                 vService.WaitFor(() => vService.EventLog().Contains("Started listening to job triggers."), "the start");
+                // One request after the other: Mono's local event log can lose one of two entries
+                // written at the same moment.
                 QueueRequest(vServer, 1, @"{\rtf1 Hello <Name>\par}");
+                vService.WaitFor(() => vService.EventLog().Contains("Job execution finished successfully.Trigger Key(1;1) User Key(1;7)"), "the success's entry");
                 QueueRequest(vServer, 2, null);
+                vService.WaitFor(() => vService.EventLog().Contains("Job execution failed.Trigger Key(1;2)"), "the failure's entry");
 
                 // The first trigger is removed; the second one's status is failed (2).
                 vService.WaitFor(() => string.Join(";", vServer.Execute("SELECT TID || ':' || IFNULL(STAT, '') FROM TRIGGERS").Rows.Cast<DataRow>().Select(r => r[0])) == "2:2", "the triggers' ends");
-                vService.WaitFor(() => vService.EventLog().Contains("Job execution failed.Trigger Key(1;2)"), "the failure's entry");
-
                 Assert.Equal(1, Outcome(vServer, 1)["ERRCOD"]);
                 Assert.Equal("Hello Ann", Encoding.UTF8.GetString((byte[])Outcome(vServer, 1)["FIL"]));
                 Assert.Equal(0, Outcome(vServer, 2)["ERRCOD"]);
                 Assert.Contains("'FIL' column is missing or has no data.", (string)Outcome(vServer, 2)["ERRMSG"]);
-                Assert.Contains("Job execution finished successfully.Trigger Key(1;1) User Key(1;7)", vService.EventLog());
                 Assert.True(vService.Stop());
             }
         }
