@@ -108,7 +108,7 @@ namespace DevExpress.XtraRichEdit.API.Native
                     W.Table vWordTable = new W.Table(new W.TableProperties(new W.TableBorders(new W.InsideHorizontalBorder { Val = W.BorderValues.Single }, new W.InsideVerticalBorder { Val = W.BorderValues.Single })));
                     foreach (TableRow vRow in vTable.FRows)
                     {
-                        vWordTable.Append(new W.TableRow(vRow.FCells.Select(c => new W.TableCell(Blocks(ADocument, c.StartPos, c.EndPos + 1, AHidden)))));
+                        vWordTable.Append(new W.TableRow(vRow.FCells.Select(c => new W.TableCell(new OpenXmlElement[] { new W.TableCellProperties(new W.GridSpan { Val = c.FColumnSpan }) }.Concat(Blocks(ADocument, c.StartPos, c.EndPos + 1, AHidden))))));
                     }
                     vBlocks.Add(vWordTable);
                     vPos = vTable.EndPos;

@@ -1,6 +1,6 @@
 // Stand-in for the word-processing engine's rich text reader and writer: a subset of RTF (text,
-// paragraphs, tables, bookmarks, fields, PNG and JPEG pictures, headers and footers, alignment);
-// every other group and control word is skipped. What it writes it reads back.
+// paragraphs, tables with merged cells, bookmarks, fields, PNG and JPEG pictures, headers and
+// footers, alignment); every other group and control word is skipped. What it writes it reads back.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -36,6 +36,10 @@ namespace DevExpress.XtraRichEdit.API.Native
             public Table Table;
             public TableRow Row;
             public List<int> CellX = new List<int>();
+            // For each cellx, whether it is merged into the cell before it (\clmrg).
+            public List<bool> Merged = new List<bool>();
+            public bool PendingMerge;
+            public int CellIndex;
         }
 
         private Document FDocument;
@@ -302,9 +306,15 @@ namespace DevExpress.XtraRichEdit.API.Native
                     break;
                 case "trowd":
                     vTable.CellX.Clear();
+                    vTable.Merged.Clear();
+                    break;
+                case "clmrg":
+                    vTable.PendingMerge = true;
                     break;
                 case "cellx":
                     vTable.CellX.Add(AParam ?? 0);
+                    vTable.Merged.Add(vTable.PendingMerge);
+                    vTable.PendingMerge = false;
                     break;
                 case "picwgoal":
                     FState.PictureWidth = AParam ?? 0;
@@ -315,19 +325,38 @@ namespace DevExpress.XtraRichEdit.API.Native
                 case "cell":
                     FState.InTable = true;
                     EnsureRow(vTable);
-                    TableCell vCell = new TableCell(vTable.Row);
-                    vTable.Row.FCells.Add(vCell);
-                    vCell.FEnd.Alignment = FState.Alignment;
-                    FState.Target.FItems.Add(vCell.FEnd);
+                    if (vTable.CellIndex < vTable.Merged.Count && vTable.Merged[vTable.CellIndex] && vTable.Row.FCells.Count > 0)
+                    {
+                        // Merged into the cell before: that cell covers one more column and keeps
+                        // this cell's content.
+                        TableCell vMerged = vTable.Row.LastCell;
+                        vMerged.FColumnSpan++;
+                        FState.Target.FItems.Remove(vMerged.FEnd);
+                        FState.Target.FItems.Add(vMerged.FEnd);
+                    }
+                    else
+                    {
+                        TableCell vCell = new TableCell(vTable.Row);
+                        vTable.Row.FCells.Add(vCell);
+                        vCell.FEnd.Alignment = FState.Alignment;
+                        FState.Target.FItems.Add(vCell.FEnd);
+                    }
+                    vTable.CellIndex++;
                     break;
                 case "row":
                     if (vTable.Row != null)
                     {
-                        for (int i = 0; i < vTable.Row.FCells.Count && i < vTable.CellX.Count; i++)
+                        int vColumn = 0;
+                        foreach (TableCell vRowCell in vTable.Row.FCells)
                         {
-                            vTable.Row.FCells[i].PreferredWidth = vTable.CellX[i] - (i > 0 ? vTable.CellX[i - 1] : 0);
-                            vTable.Row.FCells[i].PreferredWidthType = WidthType.Fixed;
+                            vColumn += vRowCell.FColumnSpan;
+                            if (vColumn <= vTable.CellX.Count)
+                            {
+                                vRowCell.PreferredWidth = vTable.CellX[vColumn - 1] - (vColumn > vRowCell.FColumnSpan ? vTable.CellX[vColumn - vRowCell.FColumnSpan - 1] : 0);
+                                vRowCell.PreferredWidthType = WidthType.Fixed;
+                            }
                         }
+                        vTable.CellIndex = 0;
                         vTable.Table.FRows.Add(vTable.Row);
                         FState.Target.FItems.Add(vTable.Row.FEnd);
                         vTable.Row = null;
@@ -493,8 +522,14 @@ namespace DevExpress.XtraRichEdit.API.Native
                 int vX = 0;
                 foreach (TableCell vCell in ARowStarts[APos].FCells)
                 {
-                    vX += vCell.PreferredWidth > 0 ? (int)vCell.PreferredWidth : 2000;
-                    FRtf.Append(@"\cellx" + vX);
+                    // A merged cell: its first column starts the merge, the others are merged in.
+                    int vSpan = vCell.FColumnSpan;
+                    int vWidth = vCell.PreferredWidth > 0 ? (int)vCell.PreferredWidth : 2000 * vSpan;
+                    for (int i = 1; i <= vSpan; i++)
+                    {
+                        FRtf.Append((vSpan == 1 ? "" : i == 1 ? @"\clmgf" : @"\clmrg") + @"\cellx" + (vX + vWidth * i / vSpan));
+                    }
+                    vX += vWidth;
                 }
                 FRtf.Append("\r\n");
             }
@@ -508,7 +543,7 @@ namespace DevExpress.XtraRichEdit.API.Native
         {
             if (AItem.Owner is TableCell)
             {
-                FRtf.Append(@"\cell ");
+                FRtf.Append(@"\cell " + string.Concat(Enumerable.Repeat(@"\pard\intbl\cell ", ((TableCell)AItem.Owner).FColumnSpan - 1)));
             }
             else if (AItem.Owner is TableRow)
             {

@@ -37,13 +37,14 @@ namespace DevExpress.XtraRichEdit.API.Native
 
     /// <summary>
     /// A copied piece of a document: its items, the fields and whole tables inside it, with
-    /// offsets from its start.
+    /// offsets from its start, or the whole rows inside it as new rows of a table.
     /// </summary>
     internal class DocumentFragment
     {
         public List<DocumentItem> Items = new List<DocumentItem>();
         public List<int[]> Fields = new List<int[]>();
         public List<KeyValuePair<Table, int>> Tables = new List<KeyValuePair<Table, int>>();
+        public List<TableRow> Rows = new List<TableRow>();
     }
 
     public class SubDocument
@@ -212,19 +213,10 @@ namespace DevExpress.XtraRichEdit.API.Native
             FTables.RemoveAll(t => vWholeTables.Contains(t));
         }
 
-        private static bool IsDeletable(DocumentItem AItem, List<Table> AWholeTables)
+        private static bool IsDeletable(DocumentItem AItem, List<Table> AWholeTables, List<TableRow> AWholeRows = null)
         {
-            TableCell vCell = AItem.Owner as TableCell;
-            TableRow vRow = AItem.Owner as TableRow;
-            if (vCell != null)
-            {
-                return AWholeTables.Contains(vCell.Table);
-            }
-            if (vRow != null)
-            {
-                return AWholeTables.Contains(vRow.Table);
-            }
-            return true;
+            TableRow vRow = AItem.Owner is TableCell ? ((TableCell)AItem.Owner).Row : AItem.Owner as TableRow;
+            return vRow == null || AWholeTables.Contains(vRow.Table) || (AWholeRows != null && AWholeRows.Contains(vRow));
         }
 
         public void Delete(DocumentRange ARange)
@@ -284,23 +276,26 @@ namespace DevExpress.XtraRichEdit.API.Native
 
         /// <summary>
         /// Copies items with their fields, pictures and whole tables, but not their bookmarks;
-        /// cell and row ends of tables cut by the range are left out.
+        /// cell and row ends of tables cut by the range are left out. With ARowsTable, whole rows
+        /// are copied as rows of that table instead.
         /// </summary>
-        internal DocumentFragment Extract(int AStart, int AEnd)
+        internal DocumentFragment Extract(int AStart, int AEnd, Table ARowsTable = null)
         {
             DocumentFragment vFragment = new DocumentFragment();
-            List<Table> vWholeTables = FTables.Where(t => t.StartPos >= AStart && t.EndPos <= AEnd).ToList();
+            List<Table> vWholeTables = ARowsTable != null ? new List<Table>() : FTables.Where(t => t.StartPos >= AStart && t.EndPos <= AEnd).ToList();
+            List<TableRow> vWholeRows = FTables.SelectMany(t => t.FRows).Where(r => ARowsTable != null && r.FirstCell.StartPos >= AStart && r.EndPos < AEnd).ToList();
             Dictionary<object, object> vClones = new Dictionary<object, object>();
             foreach (Table vTable in vWholeTables)
             {
                 vFragment.Tables.Add(new KeyValuePair<Table, int>(vTable.Clone(vClones), vTable.StartPos));
             }
+            vFragment.Rows = vWholeRows.Select(r => r.Clone(ARowsTable, vClones)).ToList();
             int[] vOffsets = new int[AEnd - AStart + 1];
             for (int i = AStart; i < AEnd; i++)
             {
                 vOffsets[i - AStart] = vFragment.Items.Count;
                 DocumentItem vItem = FItems[i];
-                if (!IsDeletable(vItem, vWholeTables))
+                if (!IsDeletable(vItem, vWholeTables, vWholeRows))
                 {
                     continue;
                 }
@@ -336,6 +331,10 @@ namespace DevExpress.XtraRichEdit.API.Native
             {
                 vTable.Key.Attach(this, APos + vTable.Value);
             }
+            if (AFragment.Rows.Count > 0)
+            {
+                AFragment.Rows[0].Table.FRows.AddRange(AFragment.Rows);
+            }
             foreach (int[] vBounds in AFragment.Fields)
             {
                 AddField(APos + vBounds[0], APos + vBounds[1], APos + vBounds[2]);
@@ -348,9 +347,17 @@ namespace DevExpress.XtraRichEdit.API.Native
             FFields.Add(new Field(this, CreateRange(AStart, ASeparator - AStart), CreateRange(ASeparator, AEnd - ASeparator)));
         }
 
+        /// <summary>
+        /// Whole table rows inserted at a table's end become its new last rows, merges kept.
+        /// </summary>
         public DocumentRange InsertDocumentContent(DocumentPosition APosition, DocumentRange ARange, InsertOptions AOptions = InsertOptions.KeepSourceFormatting)
         {
-            DocumentFragment vFragment = ARange.FDocument.Extract(ARange.Start.ToInt(), ARange.End.ToInt());
+            int vStart = ARange.Start.ToInt();
+            int vEnd = ARange.End.ToInt();
+            List<TableRow> vRows = ARange.FDocument.FTables.SelectMany(t => t.FRows).ToList();
+            Table vTable = FTables.FirstOrDefault(t => t.EndPos == APosition.ToInt());
+            bool vWholeRows = vRows.Any(r => r.FirstCell.StartPos == vStart) && vRows.Any(r => r.EndPos + 1 == vEnd);
+            DocumentFragment vFragment = ARange.FDocument.Extract(vStart, vEnd, vWholeRows ? vTable : null);
             return InsertFragment(APosition.ToInt(), vFragment);
         }
 

@@ -111,10 +111,12 @@ namespace DevExpress.XtraRichEdit.API.Native
             get { return Table.FDocument.CreateRange(StartPos, EndPos + 1 - StartPos); }
         }
 
-        // The stand-in has no merged cells.
+        // The number of grid columns a horizontally merged cell covers.
+        internal int FColumnSpan = 1;
+
         public int ColumnSpan
         {
-            get { return 1; }
+            get { return FColumnSpan; }
         }
 
         public float PreferredWidth { get; set; }
@@ -125,7 +127,7 @@ namespace DevExpress.XtraRichEdit.API.Native
 
         internal TableCell Clone(TableRow ARow, Dictionary<object, object> AClones)
         {
-            TableCell vCell = new TableCell(ARow) { PreferredWidth = PreferredWidth, PreferredWidthType = PreferredWidthType, VerticalAlignment = VerticalAlignment, BackgroundColor = BackgroundColor };
+            TableCell vCell = new TableCell(ARow) { FColumnSpan = FColumnSpan, PreferredWidth = PreferredWidth, PreferredWidthType = PreferredWidthType, VerticalAlignment = VerticalAlignment, BackgroundColor = BackgroundColor };
             vCell.Borders.Top.CopyFrom(Borders.Top);
             vCell.Borders.Bottom.CopyFrom(Borders.Bottom);
             vCell.Borders.Left.CopyFrom(Borders.Left);

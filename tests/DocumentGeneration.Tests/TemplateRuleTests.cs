@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using DevExpress.XtraRichEdit.API.Native;
 using Xunit;
@@ -84,6 +85,24 @@ namespace DocumentGeneration.Tests
                 new object[] { "Name", 23, 11, "B" }, new object[] { "Code", 24, 11, "b" }, new object[] { "Price", 25, 11, "2" });
 
             Assert.Equal("Head\t\r\nA\ta\r\n1\t\r\nB\tb\r\n2\t\r\nend", vText);
+        }
+
+        [Fact]
+        public void RepeatedRowsWithAMergedCellKeepTheMerge()
+        {
+            object[][] vData = { new object[] { "Lines", 10, 1, "x" }, new object[] { "Lines", 11, 1, "x" }, new object[] { "Lines", 12, 1, "x" },
+                new object[] { "Item", 20, 10, "Papier" }, new object[] { "Quantity", 21, 10, "500" }, new object[] { "Item", 22, 11, "Tinte" },
+                new object[] { "Quantity", 23, 11, "2" }, new object[] { "Item", 24, 12, "Stift" }, new object[] { "Quantity", 25, 12, "7" } };
+            string vRow = @"\trowd\cellx2000\cellx4000\cellx6000\pard\intbl ";
+            string vMergedRow = @"\trowd\clmgf\cellx2000\clmrg\cellx4000\cellx6000\pard\intbl ";
+            string vOneRow = @"\pard Before\par " + vRow + @"Item\cell Note\cell Qty\cell\row" + vMergedRow + @"<#Lines><Item>\cell\pard\intbl\cell\pard\intbl <Quantity><#Lines>\cell\row\pard After\par";
+            string vTwoRows = vMergedRow + @"<#Lines>Item: <Item>\cell\pard\intbl\cell\pard\intbl x\cell\row" + vRow + @"Qty:\cell\pard\intbl\cell\pard\intbl <Quantity><#Lines>\cell\row\pard After\par";
+
+            Assert.Equal("Before\r\nItem\tNote\tQty\r\nPapier\t500\r\nTinte\t2\r\nStift\t7\r\nAfter", TemplateRun.Text(vOneRow, vData));
+            Assert.Equal("Item: Papier\tx\r\nQty:\t\t500\r\nItem: Tinte\tx\r\nQty:\t\t2\r\nItem: Stift\tx\r\nQty:\t\t7\r\nAfter", TemplateRun.Text(vTwoRows, vData));
+            string vRtf = Encoding.Default.GetString(TemplateRun.Build(TemplateRun.RtfStart + vOneRow + "}", TemplateRun.Map(vData), LanvovoDocumentTemplateOutputType.dtotRitchText).FOutputStream.ToArray());
+            Assert.Equal(3, Regex.Matches(vRtf, @"\\clmgf\\cellx\d+\\clmrg\\cellx").Count);
+            Assert.DoesNotContain("Lines", vRtf);
         }
 
         [Fact]
