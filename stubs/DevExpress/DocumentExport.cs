@@ -1,13 +1,17 @@
 // Stand-in for the word-processing engine's exporters: plain text, a real .docx written with the
-// DocumentFormat.OpenXml package, and a plain PDF renderer (the body's text lines on A4 pages in
-// Helvetica).
+// DocumentFormat.OpenXml package, and a plain PDF renderer (the text lines of the body, header and
+// footer on A4 pages in Helvetica).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using global::DocumentFormat.OpenXml;
 using global::DocumentFormat.OpenXml.Packaging;
+using System.IO.Packaging;
 using W = global::DocumentFormat.OpenXml.Wordprocessing;
+using A = global::DocumentFormat.OpenXml.Drawing;
+using DW = global::DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using PIC = global::DocumentFormat.OpenXml.Drawing.Pictures;
 using DevExpress.XtraPrinting;
 
 namespace DevExpress.XtraRichEdit.API.Native
@@ -65,21 +69,22 @@ namespace DevExpress.XtraRichEdit.API.Native
         public static byte[] Docx(Document ADocument)
         {
             MemoryStream vStream = new MemoryStream();
-            using (WordprocessingDocument vPackage = WordprocessingDocument.Create(vStream, WordprocessingDocumentType.Document))
+            using (Package vZip = Package.Open(vStream, FileMode.Create))
+            using (WordprocessingDocument vPackage = WordprocessingDocument.Create(vZip, WordprocessingDocumentType.Document))
             {
                 MainDocumentPart vMain = vPackage.AddMainDocumentPart();
-                W.Body vBody = new W.Body(Blocks(ADocument, 0, ADocument.Length, Hidden(ADocument)));
+                W.Body vBody = new W.Body(Blocks(ADocument, 0, ADocument.Length, Hidden(ADocument), vZip.GetPart(vMain.Uri)));
                 W.SectionProperties vSection = new W.SectionProperties();
                 foreach (KeyValuePair<HeaderFooterType, SubDocument> vPart in ADocument.FSection.FHeaders)
                 {
                     HeaderPart vHeader = vMain.AddNewPart<HeaderPart>();
-                    vHeader.Header = new W.Header(Blocks(vPart.Value, 0, vPart.Value.Length, Hidden(vPart.Value)));
+                    vHeader.Header = new W.Header(Blocks(vPart.Value, 0, vPart.Value.Length, Hidden(vPart.Value), vZip.GetPart(vHeader.Uri)));
                     vSection.Append(new W.HeaderReference { Type = PartType(vPart.Key), Id = vMain.GetIdOfPart(vHeader) });
                 }
                 foreach (KeyValuePair<HeaderFooterType, SubDocument> vPart in ADocument.FSection.FFooters)
                 {
                     FooterPart vFooter = vMain.AddNewPart<FooterPart>();
-                    vFooter.Footer = new W.Footer(Blocks(vPart.Value, 0, vPart.Value.Length, Hidden(vPart.Value)));
+                    vFooter.Footer = new W.Footer(Blocks(vPart.Value, 0, vPart.Value.Length, Hidden(vPart.Value), vZip.GetPart(vFooter.Uri)));
                     vSection.Append(new W.FooterReference { Type = PartType(vPart.Key), Id = vMain.GetIdOfPart(vFooter) });
                 }
                 vBody.Append(vSection);
@@ -94,9 +99,10 @@ namespace DevExpress.XtraRichEdit.API.Native
         }
 
         /// <summary>
-        /// The paragraphs and tables between two positions, as Word elements.
+        /// The paragraphs and tables between two positions, as Word elements; the pictures' images
+        /// are related to APart.
         /// </summary>
-        private static List<OpenXmlElement> Blocks(SubDocument ADocument, int AStart, int AEnd, bool[] AHidden)
+        private static List<OpenXmlElement> Blocks(SubDocument ADocument, int AStart, int AEnd, bool[] AHidden, PackagePart APart)
         {
             List<OpenXmlElement> vBlocks = new List<OpenXmlElement>();
             int vPos = AStart;
@@ -106,9 +112,11 @@ namespace DevExpress.XtraRichEdit.API.Native
                 if (vTable != null)
                 {
                     W.Table vWordTable = new W.Table(new W.TableProperties(new W.TableBorders(new W.InsideHorizontalBorder { Val = W.BorderValues.Single }, new W.InsideVerticalBorder { Val = W.BorderValues.Single })));
+                    // The grid that merged cells span: as many columns as the widest row covers.
+                    vWordTable.Append(new W.TableGrid(Enumerable.Range(0, vTable.FRows.Max(r => r.FCells.Sum(c => c.FColumnSpan))).Select(i => new W.GridColumn())));
                     foreach (TableRow vRow in vTable.FRows)
                     {
-                        vWordTable.Append(new W.TableRow(vRow.FCells.Select(c => new W.TableCell(new OpenXmlElement[] { new W.TableCellProperties(new W.GridSpan { Val = c.FColumnSpan }) }.Concat(Blocks(ADocument, c.StartPos, c.EndPos + 1, AHidden))))));
+                        vWordTable.Append(new W.TableRow(vRow.FCells.Select(c => new W.TableCell(new OpenXmlElement[] { new W.TableCellProperties(new W.GridSpan { Val = c.FColumnSpan }) }.Concat(Blocks(ADocument, c.StartPos, c.EndPos + 1, AHidden, APart))))));
                     }
                     vBlocks.Add(vWordTable);
                     vPos = vTable.EndPos;
@@ -125,29 +133,71 @@ namespace DevExpress.XtraRichEdit.API.Native
                     W.JustificationValues[] vValues = { W.JustificationValues.Left, W.JustificationValues.Right, W.JustificationValues.Center, W.JustificationValues.Both };
                     vParagraph.Append(new W.ParagraphProperties(new W.Justification { Val = vValues[(int)ADocument.FItems[vEnd].Alignment] }));
                 }
-                string vText = new string(Enumerable.Range(vPos, vEnd - vPos).Where(i => !AHidden[i] && ADocument.FItems[i].Ch != DocumentItem.ObjectMark).Select(i => ADocument.FItems[i].Ch).ToArray());
-                W.Run vRun = new W.Run();
-                string[] vParts = vText.Split('\t');
-                for (int i = 0; i < vParts.Length; i++)
+                StringBuilder vText = new StringBuilder();
+                for (int i = vPos; i < vEnd; i++)
                 {
-                    if (i > 0)
+                    Shape vShape = ADocument.FItems[i].Owner as Shape;
+                    if (!AHidden[i] && vShape == null)
                     {
-                        vRun.Append(new W.TabChar());
+                        vText.Append(ADocument.FItems[i].Ch);
                     }
-                    vRun.Append(new W.Text(vParts[i]) { Space = SpaceProcessingModeValues.Preserve });
+                    else if (!AHidden[i])
+                    {
+                        vParagraph.Append(TextRun(vText.ToString()), PictureRun(vShape, APart));
+                        vText.Clear();
+                    }
                 }
-                vParagraph.Append(vRun);
+                vParagraph.Append(TextRun(vText.ToString()));
                 vBlocks.Add(vParagraph);
                 vPos = vEnd + 1;
             }
             return vBlocks;
         }
 
+        private static W.Run TextRun(string AText)
+        {
+            W.Run vRun = new W.Run();
+            string[] vParts = AText.Split('\t');
+            for (int i = 0; i < vParts.Length; i++)
+            {
+                if (i > 0)
+                {
+                    vRun.Append(new W.TabChar());
+                }
+                vRun.Append(new W.Text(vParts[i]) { Space = SpaceProcessingModeValues.Preserve });
+            }
+            return vRun;
+        }
+
         /// <summary>
-        /// A small PDF: the body's text lines on A4 pages in Helvetica, with the options' author,
-        /// producer and application.
+        /// An inline picture at the shape's size (pixels at 96 dpi, 9525 EMU each), its image in
+        /// word/media with a relationship from APart (the package's own image parts go to /media).
         /// </summary>
-        public static byte[] Pdf(Document ADocument, PdfDocumentOptions AOptions)
+        private static W.Run PictureRun(Shape AShape, PackagePart APart)
+        {
+            uint vId = (uint)APart.Package.GetParts().Count(p => p.Uri.OriginalString.StartsWith("/word/media/")) + 1;
+            PackagePart vImage = APart.Package.CreatePart(new System.Uri("/word/media/image" + vId + (AShape.FImage.IsPng ? ".png" : ".jpeg"), System.UriKind.Relative), AShape.FImage.IsPng ? "image/png" : "image/jpeg");
+            using (Stream vStream = vImage.GetStream())
+            {
+                vStream.Write(AShape.FImage.FBytes, 0, AShape.FImage.FBytes.Length);
+            }
+            string vRelationship = APart.CreateRelationship(vImage.Uri, TargetMode.Internal, "http://schemas.openxmlformats.org/officeDocument/2006/relationships/image", "rIdImage" + vId).Id;
+            long vWidth = (long)(AShape.Size.Width * 9525);
+            long vHeight = (long)(AShape.Size.Height * 9525);
+            PIC.Picture vPicture = new PIC.Picture(
+                new PIC.NonVisualPictureProperties(new PIC.NonVisualDrawingProperties { Id = vId, Name = "Picture " + vId }, new PIC.NonVisualPictureDrawingProperties()),
+                new PIC.BlipFill(new A.Blip { Embed = vRelationship }, new A.Stretch(new A.FillRectangle())),
+                new PIC.ShapeProperties(new A.Transform2D(new A.Offset { X = 0, Y = 0 }, new A.Extents { Cx = vWidth, Cy = vHeight }), new A.PresetGeometry { Preset = A.ShapeTypeValues.Rectangle }));
+            return new W.Run(new W.Drawing(new DW.Inline(
+                new DW.Extent { Cx = vWidth, Cy = vHeight },
+                new DW.DocProperties { Id = vId, Name = "Picture " + vId },
+                new A.Graphic(new A.GraphicData(vPicture) { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" }))));
+        }
+
+        /// <summary>
+        /// The document's plain text lines, cells a tab apart, cut at 90 characters.
+        /// </summary>
+        private static List<string> Lines(SubDocument ADocument)
         {
             List<string> vLines = new List<string>();
             foreach (string vLine in PlainText(ADocument).Replace("\t", "    ").Split(new[] { "\r\n" }, System.StringSplitOptions.None))
@@ -157,8 +207,23 @@ namespace DevExpress.XtraRichEdit.API.Native
                     vLines.Add(vLine.Substring(i, System.Math.Min(90, vLine.Length - i)));
                 }
             }
+            return vLines;
+        }
+
+        /// <summary>
+        /// A small PDF: the body's text lines on A4 pages in Helvetica, each page with the header's
+        /// lines at its top and the footer's at its bottom, with the options' author, producer and
+        /// application.
+        /// </summary>
+        public static byte[] Pdf(Document ADocument, PdfDocumentOptions AOptions)
+        {
+            List<string> vLines = Lines(ADocument);
+            SubDocument vPart;
+            List<string> vHeader = ADocument.FSection.FHeaders.TryGetValue(HeaderFooterType.Odd, out vPart) ? Lines(vPart) : new List<string>();
+            List<string> vFooter = ADocument.FSection.FFooters.TryGetValue(HeaderFooterType.Odd, out vPart) ? Lines(vPart) : new List<string>();
             const int __LINES_PER_PAGE = 52;
-            int vPageCount = (vLines.Count + __LINES_PER_PAGE - 1) / __LINES_PER_PAGE;
+            int vBodyLines = System.Math.Max(1, __LINES_PER_PAGE - vHeader.Count - vFooter.Count);
+            int vPageCount = (vLines.Count + vBodyLines - 1) / vBodyLines;
             List<string> vObjects = new List<string>
             {
                 "<< /Type /Catalog /Pages 2 0 R >>",
@@ -168,7 +233,9 @@ namespace DevExpress.XtraRichEdit.API.Native
             };
             for (int vPage = 0; vPage < vPageCount; vPage++)
             {
-                string vContent = "BT /F1 11 Tf 14 TL 56 786 Td\n" + string.Concat(vLines.Skip(vPage * __LINES_PER_PAGE).Take(__LINES_PER_PAGE).Select(l => PdfString(l) + " Tj T*\n")) + "ET";
+                List<string> vPageLines = vHeader.Concat(vLines.Skip(vPage * vBodyLines).Take(vBodyLines)).ToList();
+                vPageLines.AddRange(Enumerable.Repeat("", System.Math.Max(0, __LINES_PER_PAGE - vFooter.Count - vPageLines.Count)).Concat(vFooter));
+                string vContent = "BT /F1 11 Tf 14 TL 56 786 Td\n" + string.Concat(vPageLines.Select(l => PdfString(l) + " Tj T*\n")) + "ET";
                 vObjects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents " + (6 + 2 * vPage) + " 0 R >>");
                 vObjects.Add("<< /Length " + vContent.Length + " >>\nstream\n" + vContent + "\nendstream");
             }

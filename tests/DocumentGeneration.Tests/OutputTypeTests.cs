@@ -3,7 +3,9 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DevExpress.XtraRichEdit;
 using DevExpress.XtraRichEdit.API.Native;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
+using Drawing = DocumentFormat.OpenXml.Wordprocessing.Drawing;
 using Xunit;
 
 namespace DocumentGeneration.Tests
@@ -13,12 +15,12 @@ namespace DocumentGeneration.Tests
     /// </summary>
     public class OutputTypeTests
     {
-        private const string __TEMPLATE = TemplateRun.RtfStart + @"{\header Head <Name>\par}\qc Name: <Name>\par\pard\trowd\cellx2000\cellx4000\pard\intbl a\cell <Name>\cell\row\pard end\par}";
+        private const string __TEMPLATE = TemplateRun.RtfStart + @"{\header Head <Name>\par}{\footer Foot <Logo>\par}\qc Name: <Name>\par\pard\trowd\cellx2000\cellx4000\pard\intbl a\cell <Name><Logo>\cell\row\pard end\par}";
         private const string __TEXT = "Name: Ann\r\na\tAnn\r\nend";
 
         private static byte[] Write(LanvovoDocumentTemplateOutputType AType)
         {
-            return TemplateRun.Build(__TEMPLATE, TemplateRun.Map(new object[] { "Name", 2, 1, "Ann" }), AType).FOutputStream.ToArray();
+            return TemplateRun.Build(__TEMPLATE, TemplateRun.Map(new object[] { "Name", 2, 1, "Ann" }, new object[] { "Logo", 3, 1, null, 5, TemplateRun.Png(8, 6) }), AType).FOutputStream.ToArray();
         }
 
         [Theory]
@@ -44,7 +46,7 @@ namespace DocumentGeneration.Tests
         }
 
         [Fact]
-        public void WordXIsADocxWithBodyTableAndHeader()
+        public void WordXIsADocxWithBodyTableHeaderFooterAndPictures()
         {
             using (WordprocessingDocument vDocx = WordprocessingDocument.Open(new MemoryStream(Write(LanvovoDocumentTemplateOutputType.dtotMicrosoftWordX)), false))
             {
@@ -52,18 +54,32 @@ namespace DocumentGeneration.Tests
                 Assert.Equal(new[] { "Name: Ann", "end" }, vBody.Elements<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText).ToArray());
                 Assert.Equal(new[] { "a", "Ann" }, vBody.Descendants<DocumentFormat.OpenXml.Wordprocessing.TableCell>().Select(c => c.InnerText).ToArray());
                 Assert.Equal("Head Ann", vDocx.MainDocumentPart.HeaderParts.Single().Header.InnerText);
+                FooterPart vFooter = vDocx.MainDocumentPart.FooterParts.Single();
+                Assert.Equal("Foot ", vFooter.Footer.InnerText);
+                // The picture stands in the table's last cell and in the footer, each with its image in word/media.
+                Assert.Single(vBody.Descendants<DocumentFormat.OpenXml.Wordprocessing.TableCell>().Last().Descendants<Drawing>());
+                foreach (OpenXmlPart vPart in new OpenXmlPart[] { vDocx.MainDocumentPart, vFooter })
+                {
+                    Drawing vDrawing = vPart.RootElement.Descendants<Drawing>().Single();
+                    OpenXmlPart vImagePart = vPart.GetPartById(vDrawing.Descendants<DocumentFormat.OpenXml.Drawing.Blip>().Single().Embed);
+                    MemoryStream vImage = new MemoryStream();
+                    vImagePart.GetStream().CopyTo(vImage);
+                    Assert.Equal(TemplateRun.Png(8, 6), vImage.ToArray());
+                    Assert.StartsWith("/word/media/", vImagePart.Uri.OriginalString);
+                    Assert.Equal(8 * 9525L, vDrawing.Inline.Extent.Cx.Value);
+                }
             }
         }
 
         [Fact]
-        public void PdfIsReadByPdftotextWithItsAuthorProducerAndCreator()
+        public void PdfIsReadByPdftotextWithHeaderFooterAuthorProducerAndCreator()
         {
             string vFile = Path.GetTempFileName();
             try
             {
                 File.WriteAllBytes(vFile, Write(LanvovoDocumentTemplateOutputType.dtotPDF));
                 string vText = TemplateRun.Run("pdftotext", "\"" + vFile + "\" -");
-                Assert.Equal(new[] { "Name: Ann", "a Ann", "end" }, vText.Split('\n').Select(l => Regex.Replace(l.Trim(), @"\s+", " ")).Where(l => l != "").ToArray());
+                Assert.Equal(new[] { "Head Ann", "Name: Ann", "a Ann", "end", "Foot" }, vText.Split('\n').Select(l => Regex.Replace(l.Trim(), @"\s+", " ")).Where(l => l != "").ToArray());
                 string vInfo = TemplateRun.Run("pdfinfo", "\"" + vFile + "\"");
                 Assert.Matches("Author: +ZendeDor", vInfo);
                 Assert.Matches("Creator: +Sysavik®", vInfo);
