@@ -137,15 +137,17 @@ namespace DevExpress.XtraRichEdit.API.Native
                 for (int i = vPos; i < vEnd; i++)
                 {
                     Shape vShape = ADocument.FItems[i].Owner as Shape;
-                    if (!AHidden[i] && vShape == null)
+                    if (AHidden[i])
+                    {
+                        continue;
+                    }
+                    if (vShape == null)
                     {
                         vText.Append(ADocument.FItems[i].Ch);
+                        continue;
                     }
-                    else if (!AHidden[i])
-                    {
-                        vParagraph.Append(TextRun(vText.ToString()), PictureRun(vShape, APart));
-                        vText.Clear();
-                    }
+                    vParagraph.Append(TextRun(vText.ToString()), PictureRun(vShape, APart));
+                    vText.Clear();
                 }
                 vParagraph.Append(TextRun(vText.ToString()));
                 vBlocks.Add(vParagraph);

@@ -283,7 +283,7 @@ namespace DevExpress.XtraRichEdit.API.Native
         {
             DocumentFragment vFragment = new DocumentFragment();
             List<Table> vWholeTables = ARowsTable != null ? new List<Table>() : FTables.Where(t => t.StartPos >= AStart && t.EndPos <= AEnd).ToList();
-            List<TableRow> vWholeRows = FTables.SelectMany(t => t.FRows).Where(r => ARowsTable != null && r.FirstCell.StartPos >= AStart && r.EndPos < AEnd).ToList();
+            List<TableRow> vWholeRows = ARowsTable == null ? new List<TableRow>() : FTables.SelectMany(t => t.FRows).Where(r => r.FirstCell.StartPos >= AStart && r.EndPos < AEnd).ToList();
             Dictionary<object, object> vClones = new Dictionary<object, object>();
             foreach (Table vTable in vWholeTables)
             {
