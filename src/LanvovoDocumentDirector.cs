@@ -129,12 +129,16 @@ namespace DocumentGeneration
             {
                 try
                 {
-                    // The handler status is passed as the error code; the write's own status then
-                    // replaces the generation status as the returned value.
+                    // The handler status is passed as the error code; the write's own status is
+                    // returned only when the generation succeeded.
                     LanvovoDocumentDbWriter lDocumentWriter = new LanvovoDocumentDbWriter(lIRDataHandler, lOutputDocument, AConnectionString, ARequestId, FDocumentLog);
                     // All log lines collected so far, joined by newlines, become the stored error
                     // message.
-                    returnCode = lDocumentWriter.Write((int)returnCode, string.Join("\n", FDocumentLog.LogMessages));
+                    LanvovoAlverelReturnCode lWriteCode = lDocumentWriter.Write((int)returnCode, string.Join("\n", FDocumentLog.LogMessages));
+                    if (returnCode == LanvovoAlverelReturnCode.nbrcOK)
+                    {
+                        returnCode = lWriteCode;
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -1140,8 +1140,8 @@ namespace DocumentGeneration
         /// <summary>
         /// Reads the request data, loads the template, fills the body, then all headers and
         /// footers, updates the fields and saves in the output type. Whatever happens, the outcome,
-        /// the joined error messages and the bytes are written back for the request, and the result
-        /// of that write is what is returned.
+        /// the joined error messages and the bytes are written back for the request; the result of
+        /// that write is returned when the generation succeeded.
         /// </summary>
         public LanvovoAlverelReturnCode Generate(int ARequestID, string AConnectionString)
         {
@@ -1247,8 +1247,12 @@ namespace DocumentGeneration
             finally
             {
                 // Runs even after an exception, so the request always gets an outcome row; its
-                // result overrides the generation result.
-                lResult = _WriteDocumentGenerationOutput(ARequestID, (int)lResult, String.Join("\n", FErrorMessages.ToArray()), lOutputStream);
+                // result is returned only when the generation succeeded.
+                LanvovoAlverelReturnCode lWriteResult = _WriteDocumentGenerationOutput(ARequestID, (int)lResult, String.Join("\n", FErrorMessages.ToArray()), lOutputStream);
+                if (lResult == LanvovoAlverelReturnCode.nbrcOK)
+                {
+                    lResult = lWriteResult;
+                }
             }
             return lResult;
         }

@@ -275,8 +275,15 @@ namespace DevExpress.XtraRichEdit.API.Native
             return new ReadOnlyShapeCollection(FDocument.FItems.Skip(ARange.Start.FPos).Take(ARange.Length).Select(i => i.Owner).OfType<Shape>());
         }
 
+        /// <summary>
+        /// Only a PNG or JPEG picture is inserted; any other file is refused.
+        /// </summary>
         public Shape InsertPicture(DocumentPosition APosition, DocumentImageSource ASource)
         {
+            if (ASource.PixelSize.IsEmpty)
+            {
+                throw new ArgumentException("The file is not a PNG or JPEG picture.");
+            }
             Shape vShape = new Shape(ASource);
             FDocument.InsertItems(APosition.FPos, new List<DocumentItem> { new DocumentItem(DocumentItem.ObjectMark, vShape) }, false);
             return vShape;

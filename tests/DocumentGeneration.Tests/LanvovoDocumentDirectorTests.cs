@@ -123,12 +123,16 @@ namespace DocumentGeneration.Tests
             int vUnknownLanguage = AddRequest(Encoding.UTF8.GetBytes(__TEMPLATE), LanvovoDocumentTemplateOutputType.dtotPlainText, 9999999);
             int vUnreadableTemplate = AddRequest(null, LanvovoDocumentTemplateOutputType.dtotPlainText, 1033);
             int vUnknownRequest = Interlocked.Increment(ref FNextRequestId);
+            // A file property that holds no picture: the engine refuses it, and generation throws.
+            int vFileNotAPicture = AddRequest(Encoding.UTF8.GetBytes(TemplateRun.RtfStart + @"<Photo>\par}"), LanvovoDocumentTemplateOutputType.dtotPlainText, 1033);
+            FServer.Execute("INSERT INTO REQUESTDATA (IID, ID, PID, FLD, PPTH, IRPTH, TYP, LANG, VFIL) VALUES (@p0, 2, 1, 'Photo', '1;1;-1', '', 5, 1033, @p1)", vFileNotAPicture, Encoding.ASCII.GetBytes("%PDF-1.4"));
             var vCases = new[]
             {
                 Tuple.Create(0, "ERROR: Invalid request ID provided. Request ID: 0"),
                 Tuple.Create(vUnknownRequest, "ERROR: Template table is empty."),
                 Tuple.Create(vUnknownLanguage, "ERROR: Culture not found for language ID 9999999"),
                 Tuple.Create(vUnreadableTemplate, "ERROR: 'FIL' column is missing or has no data."),
+                Tuple.Create(vFileNotAPicture, "ERROR: Unexpected error: System.ArgumentException: The file is not a PNG or JPEG picture."),
             };
 
             foreach (var vCase in vCases)
