@@ -412,9 +412,12 @@ namespace DocumentGeneration
                         {
                             insertPosition = templateRange.End;
                         }
-                        // Sets the caret of the output document to the insert point, not of the
-                        // sub document being edited.
-                        FOutputDocument.CaretPosition = insertPosition;
+                        // The caret is moved to the insert point only in the main document; a
+                        // header or footer position is not one of its positions.
+                        if (ADocument == FOutputDocument)
+                        {
+                            FOutputDocument.CaretPosition = insertPosition;
+                        }
 
                         // The content starts just after the opening tag; e.g. start 100 with a 6
                         // character tag gives 106.

@@ -541,7 +541,10 @@ namespace DocumentGeneration
                         {
                             lInsertPosition = lInsertRange.End;
                         }
-                        FOutputDocument.CaretPosition = lInsertPosition;
+                        if (ADocument == FOutputDocument)
+                        {
+                            FOutputDocument.CaretPosition = lInsertPosition;
+                        }
 
                         // The opening and closing tags are the same string, so the content skips
                         // one tag length at each end. For example, a 20-character block with

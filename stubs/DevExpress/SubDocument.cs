@@ -433,7 +433,23 @@ namespace DevExpress.XtraRichEdit.API.Native
             get { return new SectionCollection(FSection); }
         }
 
-        public DocumentPosition CaretPosition { get; set; }
+        private DocumentPosition FCaretPosition;
+
+        /// <summary>
+        /// The caret stands in the main document: a position of a header or footer is refused.
+        /// </summary>
+        public DocumentPosition CaretPosition
+        {
+            get { return FCaretPosition; }
+            set
+            {
+                if (value.FDocument != this)
+                {
+                    throw new InvalidOperationException("The caret position must be a position of the main document.");
+                }
+                FCaretPosition = value;
+            }
+        }
 
         /// <summary>
         /// Rich text when the bytes start with "{\rtf", plain text otherwise.

@@ -153,12 +153,13 @@ namespace DocumentGeneration.Tests
         [Fact]
         public void HeaderAndFooterAreFilled()
         {
-            LanvovoDocument vDocument = TemplateRun.Build(TemplateRun.RtfStart + @"{\header <Company> header\par}{\footerf first <Company>\par}Body <Company>\par}", TemplateRun.Map(new object[] { "Company", 2, 1, "ACME" }));
+            LanvovoDocument vDocument = TemplateRun.Build(TemplateRun.RtfStart + @"{\header <Company> header <#Items>[<Name>]<#Items>\par}{\footerf first <Company>\par}Body <Company>\par}", TemplateRun.Map(new object[] { "Company", 2, 1, "ACME" },
+                new object[] { "Items", 10, 1, "x" }, new object[] { "Items", 11, 1, "x" }, new object[] { "Name", 20, 10, "A" }, new object[] { "Name", 21, 11, "B" }));
 
             Section vSection = vDocument.InternalDocument().Sections.Single();
             SubDocument vHeader = vSection.BeginUpdateHeader(HeaderFooterType.Odd);
             SubDocument vFooter = vSection.BeginUpdateFooter(HeaderFooterType.First);
-            Assert.Equal("ACME header\n", vHeader.GetText(vHeader.Range));
+            Assert.Equal("ACME header [A][B]\n", vHeader.GetText(vHeader.Range));
             Assert.Equal("first ACME\n", vFooter.GetText(vFooter.Range));
             Assert.False(vSection.HasFooter(HeaderFooterType.Odd));
         }
