@@ -116,8 +116,10 @@ namespace DocumentGeneration
                 // running tasks untouched until the next tick.
                 if (_ReadQueue(dsQueue) == LanvovoAlverelReturnCode.nbrcOK)
                 {
-                    _StartJobs(dsQueue);
+                    // Finished jobs are dropped first, so a row that fails to start does not keep
+                    // them in the list.
                     _ClearFinishedJobs();
+                    _StartJobs(dsQueue);
                 }
             }
             catch (System.Exception vException)
@@ -193,13 +195,19 @@ namespace DocumentGeneration
         {
             // Expects the first result table to have the columns TBB, TID, UBB, UID, HOBB, HOID
             // and RID. A wrong column type makes the cast in _HandleJob throw.
-            foreach (DataRow vRow in AQueue.Tables[0].Rows)
+            try
             {
-                _HandleJob(vRow);
+                foreach (DataRow vRow in AQueue.Tables[0].Rows)
+                {
+                    _HandleJob(vRow);
+                }
             }
-            // Rows are cleared so the next Fill into the same DataSet does not re-run triggers
-            // already started.
-            AQueue.Tables[0].Rows.Clear();
+            finally
+            {
+                // Rows are cleared, even after a failed cast, so the next Fill into the same
+                // DataSet does not re-run triggers already started.
+                AQueue.Tables[0].Rows.Clear();
+            }
         }
 
         /// <summary>
@@ -452,15 +460,16 @@ namespace DocumentGeneration
 
         protected override void OnStop()
         {
-            // Blocks until every job task finishes; a job still running delays the stop.
-            Task.WaitAll(FTaskList.ToArray());
             if (this.IntervalTimer != null)
             {
-                // Stops further callbacks before disposing the timer.
+                // Stops further callbacks before disposing the timer, so no job starts while the
+                // running ones are awaited.
                 this.IntervalTimer.Change(-1, -1);
                 this.IntervalTimer.Dispose();
                 this.IntervalTimer = null;
             }
+            // Blocks until every job task finishes; a job still running delays the stop.
+            Task.WaitAll(FTaskList.ToArray());
         }
 
         protected override void Dispose(bool disposing)

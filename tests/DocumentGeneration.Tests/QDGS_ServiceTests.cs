@@ -78,11 +78,17 @@ namespace DocumentGeneration.Tests
             }
 
             /// <summary>
-            /// Sends SIGTERM, as a service host's stop does, and tells whether the service ended.
+            /// Sends SIGTERM, as a service host's stop does, runs AWhileStopping half a second
+            /// later, and tells whether the service ended.
             /// </summary>
-            public bool Stop()
+            public bool Stop(Action AWhileStopping = null)
             {
                 Process.Start("kill", "-TERM " + FProcess.Id).WaitForExit();
+                if (AWhileStopping != null)
+                {
+                    Thread.Sleep(500);
+                    AWhileStopping();
+                }
                 return FProcess.WaitForExit(30000);
             }
 
@@ -129,7 +135,15 @@ namespace DocumentGeneration.Tests
                 Assert.Equal("Hello Ann", Encoding.UTF8.GetString((byte[])Outcome(vServer, 1)["FIL"]));
                 Assert.Equal(0, Outcome(vServer, 2)["ERRCOD"]);
                 Assert.Contains("'FIL' column is missing or has no data.", (string)Outcome(vServer, 2)["ERRMSG"]);
-                Assert.True(vService.Stop());
+
+                // A job of ten thousand repeated rows runs for seconds: the stop waits for it, and
+                // a request queued meanwhile stays pending.
+                vServer.Execute("WITH RECURSIVE N(I) AS (SELECT 10 UNION ALL SELECT I + 1 FROM N WHERE I < 10009) INSERT INTO REQUESTDATA (IID, ID, PID, FLD, PPTH, IRPTH, TYP, LANG, VTXT) SELECT 3, I, 1, 'Items', '1;-1', '', 0, 1033, 'x' FROM N");
+                QueueRequest(vServer, 3, @"{\rtf1 <#Items>x<#Items>\par}");
+                vService.WaitFor(() => vService.EventLog().Contains("Job execution started.Trigger Key(1;3)"), "the long job's start");
+                Assert.True(vService.Stop(() => QueueRequest(vServer, 4, @"{\rtf1 Hello <Name>\par}")));
+                Assert.Equal(1, Outcome(vServer, 3)["ERRCOD"]);
+                Assert.Equal("4:", string.Join(";", vServer.Execute("SELECT TID || ':' || IFNULL(STAT, '') FROM TRIGGERS WHERE TID > 2").Rows.Cast<DataRow>().Select(r => r[0])));
             }
         }
 
