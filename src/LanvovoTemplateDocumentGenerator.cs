@@ -390,14 +390,14 @@ namespace DocumentGeneration
                         {
                             lInsertionStart = lRow.Range.Start.ToInt();
                         }
-                        else if (index == ARowsToRepeat.Count - 1)
-                        {
-                            lInsertionEnd = lRow.Range.End.ToInt();
-                        }
                         for (int cellindex = 0; cellindex < lRow.Cells.Count; cellindex++)
                         {
                             DocumentRange lInsertionRange = _CopyContent(ADocument, lRow.Cells[cellindex].ContentRange.Start, ARowsToRepeat[index].Cells[cellindex].ContentRange, "");
                             ADocument.ReplaceAll(ATemplateTag, "", SearchOptions.None, lInsertionRange);
+                        }
+                        if (index == ARowsToRepeat.Count - 1)
+                        {
+                            lInsertionEnd = lRow.Range.End.ToInt();
                         }
 
                         lInsertAfterRowIndex = lRow.Index;
@@ -625,10 +625,11 @@ namespace DocumentGeneration
             LanvovoAlverelReturnCode lResult = LanvovoAlverelReturnCode.nbrcOK;
             DataTable lDataTable = _GetDataTable(ATemplateTag, AParentBlockIDs, AParentPath);
             TableCell lStartCell = ADocument.Tables.GetTableCell(ARange.Start);
+            TableCell lEndCell = ADocument.Tables.GetTableCell(ARange.End);
 
-            if (lStartCell != null)
+            // A block with only one end in a table is repeated as paragraphs.
+            if ((lStartCell != null) && (lEndCell != null))
             {
-                TableCell lEndCell = ADocument.Tables.GetTableCell(ARange.End);
                 // Same cell in a table with more than one column: the repeat stays inside the
                 // cell. In a one-column table it falls through to row repetition.
                 if ((lStartCell == lEndCell) && (lStartCell.Table.FirstRow.Cells.Count > 1))
