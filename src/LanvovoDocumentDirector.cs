@@ -144,6 +144,7 @@ namespace DocumentGeneration
                 {
                     FDocumentLog.LogMessage(LanvovoLogMessageType.Error, "Error writing to database: " + ex.ToString());
                 }
+                lOutputDocument.FDocumentServer.Dispose();
             }
             return returnCode;
         }

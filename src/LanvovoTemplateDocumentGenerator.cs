@@ -1257,6 +1257,7 @@ namespace DocumentGeneration
                 {
                     lResult = lWriteResult;
                 }
+                FDocumentServer.Dispose();
             }
             return lResult;
         }

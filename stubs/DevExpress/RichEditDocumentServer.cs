@@ -1,6 +1,7 @@
 // Stand-in for the word-processing engine's document server (no registry serves the engine): only
 // the members that src/ calls. Binary Word is not rebuilt: DocumentFormat.Doc is written in its
 // rich text form.
+using System;
 using System.IO;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraRichEdit.API.Native;
@@ -37,11 +38,18 @@ namespace DevExpress.XtraRichEdit
         public FieldOptions Fields { get; } = new FieldOptions();
     }
 
-    public class RichEditDocumentServer
+    public class RichEditDocumentServer : IDisposable
     {
         public RichEditDocumentServer()
         {
             Document = new Document(this);
+        }
+
+        /// <summary>
+        /// The stand-in holds only managed memory, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         public Document Document { get; private set; }
