@@ -81,11 +81,10 @@ namespace DocumentGeneration
                     TableCell vCell = FContentHandler.GetNextCellToUse(vNewTable, ref vLastSearchLocation);
                     FContentHandler.CopyContent(ASubDocument, vCell.ContentRange.Start, vContentCell.ContentRange, ABookmark.Name);
 
-                    // Cloned so that sibling rows do not share or extend each other's parent
-                    // chain.
-                    LanvovoBlockId[] vParentBlockIDs = (LanvovoBlockId[])AParentBlockIDs.Clone();
                     LanvovoBlockId vBlockID = new LanvovoBlockId((long)vIRData.Rows[j]["ID"], vIRData.Rows[j]["IRPTH"].ToString());
-                    vParentBlockIDs = vParentBlockIDs.Append(vBlockID).ToArray();
+                    // A new array for each row, so sibling rows do not share or extend each other's
+                    // parent chain.
+                    LanvovoBlockId[] vParentBlockIDs = AParentBlockIDs.Append(vBlockID).ToArray();
 
                     // Child path is the row ID followed by the row's PPTH, for example ID 7 with
                     // PPTH "3;1" gives "7;3;1".

@@ -89,13 +89,10 @@ namespace DocumentGeneration
                             templateRange = newRow.Range;
                         }
 
-                        // The clone is replaced by the next statement; the parent array itself is
-                        // never changed, because Append builds a new sequence.
-                        LanvovoBlockId[] blockIDs = (LanvovoBlockId[]) AParentBlockIDs.Clone();
                         // Every data row must carry an ID column of type long and an IRPTH column,
                         // or the cast and lookup throw.
                         LanvovoBlockId blockID = new LanvovoBlockId((long)ADataTable.Rows[i]["ID"], ADataTable.Rows[i]["IRPTH"].ToString());
-                        blockIDs = AParentBlockIDs.Append(blockID).ToArray();
+                        LanvovoBlockId[] blockIDs = AParentBlockIDs.Append(blockID).ToArray();
 
                         // The child path is the row ID, a semicolon, then PPTH; e.g. ID 42 and
                         // PPTH "7;3" give "42;7;3".
@@ -302,9 +299,8 @@ namespace DocumentGeneration
 
                         DocumentRange allNewContentRange = ADocument.CreateRange(startPosition, endPosition - startPosition);
                         
-                        LanvovoBlockId[] blockIDs = (LanvovoBlockId[]) AParentBlockIDs.Clone();
                         LanvovoBlockId blockID = new LanvovoBlockId((long)ADataTable.Rows[i]["ID"], ADataTable.Rows[i]["IRPTH"].ToString());
-                        blockIDs = AParentBlockIDs.Append(blockID).ToArray();
+                        LanvovoBlockId[] blockIDs = AParentBlockIDs.Append(blockID).ToArray();
 
                         
                         string pathString = ADataTable.Rows[i]["ID"].ToString() + ";" + ADataTable.Rows[i]["PPTH"].ToString();
@@ -429,9 +425,8 @@ namespace DocumentGeneration
 
                         templateRange = FContentHander.CopyContent(ADocument, insertPosition, originalRange, "");
 
-                        LanvovoBlockId[] blockIDs = (LanvovoBlockId[]) AParentBlockIDs.Clone();
                         LanvovoBlockId blockID = new LanvovoBlockId((long)ADataTable.Rows[i]["ID"], ADataTable.Rows[i]["IRPTH"].ToString());
-                        blockIDs = AParentBlockIDs.Append(blockID).ToArray();
+                        LanvovoBlockId[] blockIDs = AParentBlockIDs.Append(blockID).ToArray();
 
                         string pathString = ADataTable.Rows[i]["ID"].ToString() + ";" + ADataTable.Rows[i]["PPTH"].ToString();
                         result = FRangeHandler.Handle(ADocument, templateRange, blockIDs, pathString);

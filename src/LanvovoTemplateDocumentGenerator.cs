@@ -363,10 +363,9 @@ namespace DocumentGeneration
                         // The filled range covers every copied row of this iteration, from the
                         // first row's start to the last row's end.
                         DocumentRange lParagraphRange = ADocument.CreateRange(lInsertionStart, lInsertionEnd - lInsertionStart);
-                        LanvovoBlockId[] lNewBlockIDs = (LanvovoBlockId[])AParentBlockIDs.Clone();
                         // Throws if ID is not a 64-bit integer or is DBNull.
                         LanvovoBlockId lParentBlockId = new LanvovoBlockId((long)ADataTable.Rows[rowIndex]["ID"], ADataTable.Rows[rowIndex]["IRPTH"].ToString());
-                        lNewBlockIDs = lNewBlockIDs.Append(lParentBlockId).ToArray();
+                        LanvovoBlockId[] lNewBlockIDs = AParentBlockIDs.Append(lParentBlockId).ToArray();
                         // The child's parent path puts its own id in front of its PPTH, in the
                         // same innermost-first form that _GetParentPathRowFilter expects.
                         string lNewParentPath = ADataTable.Rows[rowIndex]["ID"].ToString() + ";" + ADataTable.Rows[rowIndex]["PPTH"].ToString();
@@ -442,9 +441,8 @@ namespace DocumentGeneration
                             ADocument.ReplaceAll(ATemplateTag, "", SearchOptions.None, lInsertionRange);
                         }
 
-                        LanvovoBlockId[] lNewBlockIDs = (LanvovoBlockId[])AParentBlockIDs.Clone();
                         LanvovoBlockId lParentBlockId = new LanvovoBlockId((long)ADataTable.Rows[rowIndex]["ID"], ADataTable.Rows[rowIndex]["IRPTH"].ToString());
-                        lNewBlockIDs = lNewBlockIDs.Append(lParentBlockId).ToArray();
+                        LanvovoBlockId[] lNewBlockIDs = AParentBlockIDs.Append(lParentBlockId).ToArray();
                         string lNewParentPath = ADataTable.Rows[rowIndex]["ID"].ToString() + ";" + ADataTable.Rows[rowIndex]["PPTH"].ToString();
 
                         lResult = _HandleRange(ADocument, lRow.Range, lNewBlockIDs, lNewParentPath);
@@ -554,9 +552,8 @@ namespace DocumentGeneration
                         lNewParagraphRange = ADocument.CreateRange(lContentStart, lContentLength);
                         lInsertRange = _CopyContent(ADocument, lInsertPosition, lNewParagraphRange, "");
 
-                        LanvovoBlockId[] lNewBlockIDs = (LanvovoBlockId[])AParentBlockIDs.Clone();
                         LanvovoBlockId lParentBlockId = new LanvovoBlockId((long)ADataTable.Rows[rowIndex]["ID"], ADataTable.Rows[rowIndex]["IRPTH"].ToString());
-                        lNewBlockIDs = lNewBlockIDs.Append(lParentBlockId).ToArray();
+                        LanvovoBlockId[] lNewBlockIDs = AParentBlockIDs.Append(lParentBlockId).ToArray();
                         string lNewParentPath = ADataTable.Rows[rowIndex]["ID"].ToString() + ";" + ADataTable.Rows[rowIndex]["PPTH"].ToString();
 
                         lResult = _HandleRange(ADocument, lInsertRange, lNewBlockIDs, lNewParentPath);
@@ -849,9 +846,8 @@ namespace DocumentGeneration
                     TableCell lCellToUse = _GetNextCellToUse(lTable, ref lLastUsedCellIndex);
                     // The source bookmark is not copied, so it is not handled again in each copy.
                     _CopyContent(ADocument, lCellToUse.ContentRange.Start, lCell.ContentRange, ABookmark.Name);
-                    LanvovoBlockId[] lNewBlockIDs = (LanvovoBlockId[])AParentBlockIDs.Clone();
                     LanvovoBlockId lParentBlockId = new LanvovoBlockId((long)lDataTable.Rows[index]["ID"], lDataTable.Rows[index]["IRPTH"].ToString());
-                    lNewBlockIDs = lNewBlockIDs.Append(lParentBlockId).ToArray();
+                    LanvovoBlockId[] lNewBlockIDs = AParentBlockIDs.Append(lParentBlockId).ToArray();
                     string lNewParentPath = lDataTable.Rows[index]["ID"].ToString() + ";" + lDataTable.Rows[index]["PPTH"].ToString();
                     lResult = _HandleRange(ADocument, lCellToUse.ContentRange, lNewBlockIDs, lNewParentPath);
                 }
