@@ -47,13 +47,13 @@ namespace DocumentGeneration
                     string text = "";
                     // Link values from all rows are joined with a comma and space, e.g. "A", "B"
                     // give "A, B".
-                    foreach (System.Data.DataRow requisitioner in dataTable.Rows)
+                    foreach (System.Data.DataRow linkRow in dataTable.Rows)
                     {
                         if (text != "")
                         {
                             text += ", ";
                         }
-                        text += requisitioner["VTXT"].ToString();
+                        text += linkRow["VTXT"].ToString();
                     }
                     FContentHander.ReplaceContent(ASubDocument, ATagName, text, SearchOptions.None, ARange);
                 }

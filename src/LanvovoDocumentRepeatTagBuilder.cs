@@ -388,7 +388,7 @@ namespace DocumentGeneration
             int originalSectionEnd =  ARange.End.ToInt();
             int originalSectionLength = ARange.Length;
             int tagContentStart;
-            int tagContentEnd;
+            int tagContentLength;
 
             LanvovoBlockConditionType blockConditionType = FIRDataHandler.GetBlockConditionType(ATemplateTag);
 
@@ -418,10 +418,10 @@ namespace DocumentGeneration
                         // The content starts just after the opening tag; e.g. start 100 with a 6
                         // character tag gives 106.
                         tagContentStart = originalSectionStart + ATemplateTag.Length;
-                        // Despite its name this is passed as a length to CreateRange; e.g. end
-                        // 200, content start 106 and tag length 6 give 88.
-                        tagContentEnd = originalSectionEnd - tagContentStart - ATemplateTag.Length;
-                        originalRange = ADocument.CreateRange(tagContentStart, tagContentEnd);
+                        // The length between the tags; e.g. end 200, content start 106 and tag
+                        // length 6 give 88.
+                        tagContentLength = originalSectionEnd - tagContentStart - ATemplateTag.Length;
+                        originalRange = ADocument.CreateRange(tagContentStart, tagContentLength);
 
                         templateRange = FContentHander.CopyContent(ADocument, insertPosition, originalRange, "");
 
@@ -439,8 +439,8 @@ namespace DocumentGeneration
                 if (blockConditionType == LanvovoBlockConditionType.bctNotExists)
                 {
                     tagContentStart = originalSectionStart + ATemplateTag.Length;
-                    tagContentEnd = originalSectionEnd - tagContentStart - ATemplateTag.Length;
-                    originalRange = ADocument.CreateRange(tagContentStart, tagContentEnd);
+                    tagContentLength = originalSectionEnd - tagContentStart - ATemplateTag.Length;
+                    originalRange = ADocument.CreateRange(tagContentStart, tagContentLength);
 
                     templateRange = FContentHander.CopyContent(ADocument, ARange.End, originalRange, "");
                     result = FRangeHandler.Handle(ADocument, templateRange, AParentBlockIDs, AParentPath);
