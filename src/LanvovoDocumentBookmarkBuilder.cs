@@ -107,7 +107,7 @@ namespace DocumentGeneration
         /// </summary>
         private LanvovoAlverelReturnCode HandleNonLabelledBookmark(SubDocument ADocument, Bookmark ABookmark, LanvovoBlockId[] AParentBlockIDs, string AParentPath)
         {
-            int vResult = (int)LanvovoAlverelReturnCode.nbrcOK;
+            LanvovoAlverelReturnCode vResult = LanvovoAlverelReturnCode.nbrcOK;
             DataTable vIRData = FIRDataHandler.GetDataTable(FContentHandler.GetBookmarkNameToUse(ABookmark.Name), AParentBlockIDs, AParentPath);
             if (vIRData.Rows.Count > 0)
             {
@@ -133,21 +133,21 @@ namespace DocumentGeneration
                             // captured before the swap.
                             FContentHandler.RecalculateSizeWithLockAspectRatio(vAnchoredPictures[0], (int)vImageheight);
 
-                            return (LanvovoAlverelReturnCode)vResult;
+                            return vResult;
                         }
                     }
                 }
                 else if (FIRDataHandler.IsTextType(vIRDataRow))
                 {
                     FContentHandler.ReplaceRange(ADocument, ABookmark.Range, vIRDataRow["VTXT"].ToString());
-                    return (LanvovoAlverelReturnCode)vResult;
+                    return vResult;
                 }
             }
             else
             {
                 FContentHandler.DeleteRange(ADocument, ABookmark.Range);
             }
-            return (LanvovoAlverelReturnCode)vResult;
+            return vResult;
         }
     }
 }

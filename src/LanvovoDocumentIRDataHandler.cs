@@ -154,7 +154,7 @@ namespace DocumentGeneration
 
         public bool IsLinkType(DataRow ARow)
         {
-            return (((TsqObjectTypePropertyTypeType)((DataRow)ARow)["TYP"]) == TsqObjectTypePropertyTypeType.otptObjectLinks || (TsqObjectTypePropertyTypeType)ARow["TYP"] == TsqObjectTypePropertyTypeType.otptReverseObjectLinks);
+            return ((TsqObjectTypePropertyTypeType)ARow["TYP"] == TsqObjectTypePropertyTypeType.otptObjectLinks || (TsqObjectTypePropertyTypeType)ARow["TYP"] == TsqObjectTypePropertyTypeType.otptReverseObjectLinks);
         }
 
         public bool IsRichTextType(DataRow ARow)

@@ -865,7 +865,6 @@ namespace DocumentGeneration
         /// </summary>
         public void RecalculateSizeWithLockAspectRatio(Shape shape, int ANewHeight)
         {
-            System.Drawing.SizeF size = shape.Size;
             int newHeight = Math.Max(ANewHeight, 1);
             int newWidth = -1;
             if (shape.OriginalSize.Height != 0)
@@ -877,7 +876,7 @@ namespace DocumentGeneration
 
         private LanvovoAlverelReturnCode _HandleNonLabelledBookmark(SubDocument ADocument, Bookmark ABookmark, LanvovoBlockId[] AParentBlockIDs, string AParentPath)
         {
-            int lResult = (int)LanvovoAlverelReturnCode.nbrcOK;
+            LanvovoAlverelReturnCode lResult = LanvovoAlverelReturnCode.nbrcOK;
             DataTable lDataTable = _GetDataTable(_GetBookmarkNameToUse(ABookmark.Name), AParentBlockIDs, AParentPath);
             if (lDataTable.Rows.Count > 0)
             {
@@ -900,7 +899,7 @@ namespace DocumentGeneration
                             lShapes[0].LockAspectRatio = false;
                             lShapes[0].LockAspectRatio = true;
                             RecalculateSizeWithLockAspectRatio(lShapes[0], (int)lImageHeight);
-                            return (LanvovoAlverelReturnCode)lResult;
+                            return lResult;
                         }
                     }
                 }
@@ -909,13 +908,13 @@ namespace DocumentGeneration
                     if (_IsTextType(lRow))
                     {
                         ADocument.Replace(ABookmark.Range, lRow["VTXT"].ToString());
-                        return (LanvovoAlverelReturnCode)lResult;
+                        return lResult;
                     }
                 }
             }
             else
                 ADocument.Delete(ABookmark.Range);
-            return (LanvovoAlverelReturnCode)lResult;
+            return lResult;
         }
 
         /// <summary>
