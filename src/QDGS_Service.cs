@@ -313,8 +313,7 @@ namespace DocumentGeneration
             }
             else
             {
-                // -1 disables both the due time and the period.
-                IntervalTimer.Change(-1, -1);
+                IntervalTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
@@ -464,7 +463,7 @@ namespace DocumentGeneration
             {
                 // Stops further callbacks before disposing the timer, so no job starts while the
                 // running ones are awaited.
-                this.IntervalTimer.Change(-1, -1);
+                this.IntervalTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 this.IntervalTimer.Dispose();
                 this.IntervalTimer = null;
             }
